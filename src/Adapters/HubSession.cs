@@ -389,7 +389,7 @@ internal sealed class HubSession
             QueueToastTone.Warning => ToastKind.Warning,
             _ => ToastKind.Info,
         };
-        Toasts.Show(new ToastRequest(Texts.Source.Pick(IsChinese), toast.Message) { Kind = kind });
+        Toasts.Show(new ToastRequest(Texts.Source.Pick(IsChinese), toast.Text) { Kind = kind });
     }
 
     // ' (for <order>)' on the crafting line. Empty when the queue is empty, or when the
@@ -467,7 +467,7 @@ internal sealed class HubSession
         RefreshKeeps();
         // Only a successful save or replace with a positive count asks for an early top-up; a
         // count of zero or a failed write does not.
-        if (count > 0 && edit is KeepEdit.Saved or KeepEdit.Replaced)
+        if (count > 0 && edit is KeepEdit.Saved)
             _topUps.Request();   // a brand-new target may fill from what is already made
     }
 

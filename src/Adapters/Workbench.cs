@@ -8,13 +8,11 @@
  */
 using System.Collections.Concurrent;
 using CraftingHub.Core;
-using Exiled.API.Features;
 using GameCore;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using GameCore.HotUpdate.ReduxUI;
 using HarmonyLib;
-using ObservableCollections;
 using R3;
 
 namespace CraftingHub.Adapters;
@@ -305,15 +303,15 @@ internal sealed class Workbench
 					.ToDictionary(group => group.Key, group => group.Count());
 
 				// The key is derived from the material list by RecipeBook.KeyOf, while
-				// OutputRecipeKey keeps the plain recipe's key.
+				// BaseKey keeps the plain recipe's key.
 				Recipe recipeRow = new(
 					Key: RecipeBook.KeyOf(materialsList),
 					Name: ItemName(first),
-					OutputItemId: first,
+					ProductId: first,
 					Yield: firstRun,
 					Materials: materials,
 					IsLocked: false,
-					OutputRecipeKey: baseKey,
+					BaseKey: baseKey,
 					DyeId: dyeId);
 
 				// A blank palette entry falls back to a grey swatch, and a blank colour name falls

@@ -5,7 +5,6 @@
  * the output of the stages before it. The result keeps a few counts and the first run step as a
  * one-line summary.
  */
-using CraftingHub.Settings;
 
 namespace CraftingHub.Core;
 
@@ -41,11 +40,11 @@ public static class CraftWarmUp
 		var recipes = new RecipeBook(new[]
 		{
 			new Recipe("plank", "Plank", Plank, 2,
-				new Dictionary<int, int> { [Log] = 1 }),
+				new Dictionary<int, int> { [Log] = 1 }, false),
 			new Recipe("rope", "Rope", Rope, 1,
-				new Dictionary<int, int> { [Fibre] = 3 }),
+				new Dictionary<int, int> { [Fibre] = 3 }, false),
 			new Recipe("crate", "Crate", Crate, 1,
-				new Dictionary<int, int> { [Plank] = 4, [Rope] = 1 }),
+				new Dictionary<int, int> { [Plank] = 4, [Rope] = 1 }, false),
 		});
 		var have = new Dictionary<int, int> { [Log] = 4, [Fibre] = 6 };
 		var targets = new KeepTargets(new[]
@@ -59,7 +58,7 @@ public static class CraftWarmUp
 		// Marks and the top-up plan are computed while the queue is still empty, so neither one
 		// sees the orders added below.
 		var marks = ChainMarks.Find(recipes, have, new HashSet<string> { "plank", "rope" }, MaxDepth,
-			crateAlreadyQueued: false);
+			isChinese: false);
 		var plan = TopUpPlanner.Plan(targets.All, recipes, have, byKey, queue.Entries, MaxDepth, false);
 		// The results of Describe and LogLine are not kept. They run only so their code is
 		// exercised.
@@ -84,8 +83,8 @@ public static class CraftWarmUp
 		var runner = new QueueRunner(true, false, null);
 		runner.Start();
 		var firstStep = runner.Tick(new BenchView(
-			On: true, AtStation: false, Crafting: false, WorkIndex: 9, Have: have,
-			HomeStashFailed: 0), 0, () => next);
+			IsOpen: true, IsBusy: false, HasResult: false, MaxCrafts: 9, Contents: have,
+			BatchDone: 0), 0, () => next);
 
 		var recipeNames = new List<string>();
 		foreach (var recipe in recipes.All) recipeNames.Add(recipe.Key);
@@ -97,23 +96,23 @@ public static class CraftWarmUp
 		string? shown = gate.Next(new ViewInputs(
 			Marks: marks,
 			Queue: queue,
-			Version: queue.Version,
-			Panel: true,
-			Running: false,
-			HeadId: queue.Head?.Id ?? 0,
-			Filter: "",
-			Armed: true,
-			Keep: targets,
-			KeepVersion: targets.Version,
-			KeepTargetsByCategory: targets.ByRecipe(recipes),
-			Byproducts: byKey,
-			Forecast: forecast,
-			Held: new Dictionary<string, int> { ["plank"] = 2 },
-			RecipeNames: recipeNames,
+			QueueVersion: queue.Version,
+			IsRunning: true,
+			IsPaused: false,
+			ActiveOrderId: queue.Head?.Id ?? 0,
+			Status: "",
+			KeepOn: true,
+			Targets: targets,
+			TargetsVersion: targets.Version,
+			KeepByKey: targets.ByRecipe(recipes),
+			KeepHave: byKey,
+			Outlook: forecast,
+			Yields: new Dictionary<string, int> { ["plank"] = 2 },
+			RecipeKeys: recipeNames,
 			Stamina: StaminaGist.Of(new StaminaRead(50, 5), true, false),
-			Hung: false,
+			TakesUnits: false,
 			Dyes: Array.Empty<DyeOption>(),
-			CarryOffset: 0f));
+			CraftSpeed: 0f));
 		return new WarmUpResult(
 			Marks: marks.Count,
 			LastOrder: forecast.Orders.Count > 0 ? forecast.Orders[^1].State : OrderState.NoFrame,

@@ -3,7 +3,6 @@
  * switch on.
  */
 using System;
-using CraftingHub.Inventory;
 
 namespace CraftingHub.Core;
 

@@ -2,7 +2,6 @@
  * Defines the readiness states an order can be in and the tones a queue toast can use to report
  * commands.
  */
-using CraftingHub.Game;
 
 namespace CraftingHub.Core;
 
@@ -16,6 +15,9 @@ public enum OrderState
     Locked,
 
     NotListed,
+
+    /// <summary>No order was forecast, so there is no state to tell.</summary>
+    NoFrame,
 }
 
 public enum QueueToastTone
