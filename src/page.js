@@ -13,7 +13,7 @@
  *   [data-ch=filter][data-filter=all|now|via|short|kept], [data-ch=search], [data-ch=clear-search]
  *   [data-ch=start], [data-ch=stop], [data-ch=clear], [data-ch=show-all]
  *   queue rows [data-ch-order=<id>] with [data-ch=amount], [data-ch=remove], [data-ch=drag]
- *   #ch-status, #ch-headsup, #ch-stamina, #ch-materials, #ch-keep
+ *   #ch-status, #ch-headsup, #ch-stamina, #ch-materials, #ch-keep with [data-ch=unkeep][data-item=<item id>]
  */
 (() => {
     const PREFIX = 'slmod|craftinghub|';
@@ -100,7 +100,7 @@
             materials: [...card.querySelectorAll('.recipe-material[data-item]')].map(m => ({
                 item: +m.dataset.item,
                 count: +m.dataset.count,
-                name: m.textContent.replace(/\s*[×x]\s*\d+\s*$/, '').trim(),
+                name: m.textContent.replace(/\s*×\s*\d+\s*$/, '').trim(),
             })),
         }));
     }
@@ -110,6 +110,8 @@
         const tabs = document.getElementById('tabs');
         const bench = document.getElementById('tab-bench');
         if (!tabs || !bench) return;
+        // Copies of the tab or body made by a page that re-wrote its markup are taken out.
+        for (const copy of document.querySelectorAll('#ch-tab, #ch-body')) if (copy !== tab && copy !== body) copy.remove();
         if (tab.parentNode !== tabs) tabs.append(tab);
         if (bench.nextSibling !== body) bench.after(body);
         tab.textContent = word('queueTab');
@@ -137,12 +139,12 @@
             const shade = dyes.find(dye => dye.key === state.shade[recipe.key]);
             const rowKey = shade ? shade.key : recipe.key;
             const can = recipe.can && (!shade || shade.have >= shade.need);
-            const mark = recipe.locked ? undefined : view.marks[rowKey];
+            const mark = view.marks[rowKey];
             const lacking = recipe.materials.filter(m => have.has(m.item) && have.get(m.item) < m.count)
                 .map(m => m.name + ' ×' + (m.count - have.get(m.item)));
             if (shade && shade.have < shade.need) lacking.push(shade.color + ' ×' + (shade.need - shade.have));
             return {
-                ...recipe, dyes, shade, rowKey, mark, lacking,
+                ...recipe, dyes, rowKey, mark, lacking,
                 status: recipe.locked ? 'locked' : can ? 'now' : mark ? 'via' : 'short',
                 kept: view.keep.on && [recipe.key, ...dyes.map(dye => dye.key)].some(k => k in view.keep.byKey),
             };

@@ -1,0 +1,85 @@
+using OpenQA.Selenium;
+using OpenQA.Selenium.Chrome;
+
+namespace CraftingHub.Tests.Support;
+
+/// <summary>Headless Debian Chromium on the game's page, clicked as a player would.</summary>
+public sealed class Browser : IDisposable
+{
+    private readonly ChromeDriver _driver;
+    private readonly string _profile = Directory.CreateTempSubdirectory("craftinghub-chromium-").FullName;
+
+    public Browser(GameProcess game)
+    {
+        var options = new ChromeOptions { BinaryLocation = "/usr/bin/chromium" };
+        options.AddArguments("--headless=new", "--no-sandbox", "--disable-gpu", "--disable-dev-shm-usage",
+            "--disable-quic", "--no-first-run", "--disable-background-networking", "--disable-component-update",
+            "--disable-sync", "--window-size=1400,1800", "--user-data-dir=" + _profile);
+        var service = ChromeDriverService.CreateDefaultService("/usr/bin", "chromedriver");
+        service.SuppressInitialDiagnosticInformation = true;
+        service.HideCommandPromptWindow = true;
+        _driver = new ChromeDriver(service, options, TimeSpan.FromSeconds(60));
+        _driver.Navigate().GoToUrl(game.Url);
+    }
+
+    /// <summary>Waits until the element is there and shown, then clicks it.</summary>
+    public void Click(string css) => Until(() => { Find(css).Click(); return true; }, "click " + css);
+
+    public void Type(string css, string text) => Until(() =>
+    {
+        var input = Find(css);
+        input.Clear();
+        input.SendKeys(text);
+        return true;
+    }, "type into " + css);
+
+    public string Text(string css)
+    {
+        var text = "";
+        Until(() => { text = Find(css).Text; return true; }, "read " + css);
+        return text;
+    }
+
+    public bool Has(string css) => _driver.FindElements(By.CssSelector(css)).Count > 0;
+
+    /// <summary>Waits until the first element matching css shows a text that passes.</summary>
+    public void WaitFor(string css, Func<string, bool> text, int seconds = 20)
+        => Until(() => _driver.FindElements(By.CssSelector(css)) is [var element, ..] && text(element.Text), "wait for " + css, seconds);
+
+    public void WaitForAbsent(string css, int seconds = 20) => Until(() => !Has(css), "wait for no " + css, seconds);
+
+    public void Shot(string path) => ((ITakesScreenshot)_driver).GetScreenshot().SaveAsFile(path);
+
+    public void Reload() => _driver.Navigate().Refresh();
+
+    public object Script(string script) => ((IJavaScriptExecutor)_driver).ExecuteScript(script);
+
+    public void Dispose()
+    {
+        _driver.Quit();
+        try { Directory.Delete(_profile, true); } catch (IOException) { }
+    }
+
+    private IWebElement Find(string css)
+    {
+        var element = _driver.FindElement(By.CssSelector(css));
+        if (!element.Displayed) throw new ElementNotInteractableException(css + " is not shown");
+        return element;
+    }
+
+    private void Until(Func<bool> attempt, string what, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        Exception? last = null;
+        while (DateTime.UtcNow < until)
+        {
+            try
+            {
+                if (attempt()) return;
+            }
+            catch (WebDriverException ex) { last = ex; }
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException($"could not {what}: {last?.Message}\n{_driver.PageSource}");
+    }
+}
