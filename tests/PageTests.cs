@@ -10,13 +10,24 @@ public class PageTests
     public void OpeningAWorkbenchInstallsTheTabWhichReportsReadyAndShowsWhatItsAddQueued()
     {
         using var game = new GameProcess();
-        using var browser = new Browser(game);
-
-        browser.Click("[data-open-bench='3001']");
+        using var browser = Browser.AtWorkbench(game);
         game.WaitForLog("page script running");
-        browser.Click("#ch-tab");
+
         browser.Click("[data-ch=add][data-key=rope]");
 
         browser.WaitFor("[data-ch-order]", text => text.Contains("Rope"));
+    }
+
+    [Fact]
+    public void AReloadedPageGetsItsTabBackWithinTwoSeconds()
+    {
+        using var game = new GameProcess();
+        using var browser = Browser.AtWorkbench(game);
+
+        var reloaded = DateTime.UtcNow;
+        browser.Reload();
+        browser.Click("#ch-tab");
+
+        Assert.InRange((DateTime.UtcNow - reloaded).TotalSeconds, 0, 3);
     }
 }

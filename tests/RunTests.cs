@@ -10,17 +10,14 @@ public class RunTests
     public void CraftQueueMakesEveryOrderWithItsIntermediatesAndFinishes()
     {
         using var game = new GameProcess();
-        using var browser = new Browser(game);
-        browser.Click("[data-open-bench='3001']");
-        game.WaitForLog("page script running");
-        browser.Click("#ch-tab");
-
+        using var browser = Browser.AtWorkbench(game);
         browser.Click("[data-ch=add][data-key=crate]");
         browser.WaitFor("#ch-body", text => text.Contains("Crate"));
+
         browser.Click("[data-ch=start]");
 
         game.WaitForLog("queue finished", 60);
-        browser.Script("document.querySelector('[data-tab=bench]').click()");
-        File.WriteAllText("/tmp/run.log", game.Log + "\n----\n" + game.Output);
+        browser.WaitFor("#ch-status", text => text == "queue finished");
+        browser.WaitFor("#home-stock", text => text.Contains("Crate ×1"));
     }
 }

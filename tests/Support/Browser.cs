@@ -22,6 +22,15 @@ public sealed class Browser : IDisposable
         _driver.Navigate().GoToUrl(game.Url);
     }
 
+    /// <summary>A browser on the game's page with that workbench open and the hub's tab shown.</summary>
+    public static Browser AtWorkbench(GameProcess game, string bench = "3001")
+    {
+        var browser = new Browser(game);
+        browser.Click($"[data-open-bench='{bench}']");
+        browser.Click("#ch-tab");
+        return browser;
+    }
+
     /// <summary>Waits until the element is there and shown, then clicks it.</summary>
     public void Click(string css) => Until(() => { Find(css).Click(); return true; }, "click " + css);
 
