@@ -37,7 +37,7 @@ public sealed class Browser : IDisposable
     public void Type(string css, string text) => Until(() =>
     {
         var input = Find(css);
-        input.Clear();
+        input.SendKeys(Keys.Control + "a");
         input.SendKeys(text);
         return true;
     }, "type into " + css);
@@ -48,6 +48,17 @@ public sealed class Browser : IDisposable
         Until(() => { text = Find(css).Text; return true; }, "read " + css);
         return text;
     }
+
+    public string Value(string css) => _driver.FindElement(By.CssSelector(css)).GetDomProperty("value") ?? "";
+
+    /// <summary>The texts of every element matching css, read at one moment of the page.</summary>
+    public IReadOnlyList<string> Texts(string css)
+        => ((IReadOnlyCollection<object>)Script($"return [...document.querySelectorAll({System.Text.Json.JsonSerializer.Serialize(css)})].map(e => e.innerText.trim())"))
+            .Cast<string>().ToList();
+
+    /// <summary>Drags one element onto another with the pointer, as a player would.</summary>
+    public void Drag(string from, string to)
+        => Until(() => { new OpenQA.Selenium.Interactions.Actions(_driver).ClickAndHold(Find(from)).MoveToElement(Find(to)).Release().Perform(); return true; }, "drag " + from);
 
     public bool Has(string css) => _driver.FindElements(By.CssSelector(css)).Count > 0;
 
