@@ -20,4 +20,110 @@ public class RunTests
         browser.WaitFor("#ch-status", text => text == "queue finished");
         browser.WaitFor("#home-stock", text => text.Contains("Crate ×1"));
     }
+
+    /// <summary>Job 6.</summary>
+    [Fact]
+    public void CraftWithIntermediatesPutsTheRecipeFirstAndMakesItWithItsParts()
+    {
+        using var game = new GameProcess();
+        using var browser = Browser.AtWorkbench(game);
+        browser.Click("[data-ch=add][data-key=rope]");
+
+        browser.Click("[data-ch=chain][data-key=crate]");
+
+        browser.WaitFor("#ch-status", text => text == "Making Crate ×1 with its intermediates");
+        Assert.Equal(["Crate", "Rope"], browser.Texts("[data-ch-order] .ch-name"));
+        game.WaitForLog("made Crate ×1", 60);
+        Assert.Contains("made Plank ×2 (intermediate)", game.Log);
+    }
+
+    /// <summary>Job 7: closing pauses with a toast, reopening carries on.</summary>
+    [Fact]
+    public void ClosingTheWorkbenchPausesTheRunAndReopeningCarriesOn()
+    {
+        using var game = new GameProcess();
+        using var browser = Browser.AtWorkbench(game);
+        StartPlanks(browser);
+
+        CloseWorkbench(browser);
+
+        game.WaitForLog("queue paused: the workbench closed; the queue carries on when you open any workbench");
+        game.WaitFor(() => game.Output.Contains("toast (Info) Crafting Hub: the workbench closed"), "the pause's toast");
+        browser.Click("[data-open-bench='3001']");
+        game.WaitForLog("queue resumed");
+        game.WaitForLog("queue finished", 60);
+    }
+
+    /// <summary>Job 7 with OtherBenches off: another workbench keeps the run paused and refuses a craft now.</summary>
+    [Fact]
+    public void APausedRunWaitsForItsOwnWorkbenchWhenOtherBenchesIsOff()
+    {
+        using var game = new GameProcess("[Queue]\nOtherBenches = false\n");
+        using var browser = Browser.AtWorkbench(game);
+        StartPlanks(browser);
+        CloseWorkbench(browser);
+        game.WaitForLog("queue paused: the workbench closed; the queue carries on when you open it again");
+
+        browser.Click("[data-open-bench='3002']");
+        browser.Click("#ch-tab");
+        browser.WaitFor("#ch-status", text => text.StartsWith("the queue carries on at the workbench it was running on"));
+        browser.Click("[data-ch=chain][data-key=crate]");
+        browser.WaitFor("#ch-status", text => text.StartsWith("the queue is paused and carries on at the workbench it was running on"));
+        CloseWorkbench(browser);
+        browser.Click("[data-open-bench='3001']");
+
+        game.WaitForLog("queue finished", 60);
+    }
+
+    /// <summary>Job 7 with ResumeOnReopen off: closing stops the run, keeping the queue.</summary>
+    [Fact]
+    public void ClosingTheWorkbenchStopsTheRunWhenResumeOnReopenIsOff()
+    {
+        using var game = new GameProcess("[Queue]\nResumeOnReopen = false\n");
+        using var browser = Browser.AtWorkbench(game);
+        StartPlanks(browser);
+
+        CloseWorkbench(browser);
+
+        game.WaitForLog("queue stopped: the workbench closed; the queue is kept, press Craft queue to carry on");
+        game.WaitFor(() => game.Output.Contains("toast (Warning) Crafting Hub: the workbench closed"), "the stop's toast");
+    }
+
+    /// <summary>Job 14.</summary>
+    [Fact]
+    public void TooLittleStaminaStopsTheRunWithItsNoticeAndRestingLetsItCarryOn()
+    {
+        var world = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "world.txt")).Replace("stamina | 30 | 30 | 2", "stamina | 4 | 30 | 2");
+        using var game = new GameProcess(world: world);
+        using var browser = Browser.AtWorkbench(game);
+        browser.WaitFor("#ch-stamina", text => text.StartsWith("Stamina 4"));
+        browser.Click("[data-ch=add][data-key=plank]");
+        browser.Type("[data-ch-order] [data-ch=amount]", "3\t");
+        browser.WaitFor("[data-ch-order]", text => text.Contains("crafts"));
+        browser.Click("[data-ch=start]");
+
+        browser.WaitFor("#ch-status", text => text == "Out of stamina: Plank needs 2 per craft, you have 0", 30);
+        browser.WaitFor("#ch-stamina .ch-notice", text => text.StartsWith("Stamina too low to craft."));
+        Assert.Equal("1", browser.Value("[data-ch-order] [data-ch=amount]"));
+        Assert.Contains("finished crafts are counted", game.Log);
+        browser.Click("#rest");
+        browser.Click("[data-ch=start]");
+        game.WaitForLog("queue finished", 60);
+    }
+
+    /// <summary>A run of four plank crafts, long enough to close the workbench while it goes on.</summary>
+    private static void StartPlanks(Browser browser)
+    {
+        browser.Click("[data-ch=add][data-key=plank]");
+        browser.Type("[data-ch-order] [data-ch=amount]", "4\t");
+        browser.WaitFor("[data-ch-order]", text => text.Contains("crafts"));
+        browser.Click("[data-ch=start]");
+        browser.WaitFor("#ch-status", text => text.StartsWith("Crafting Plank"));
+    }
+
+    private static void CloseWorkbench(Browser browser)
+    {
+        browser.Click(".tab[data-tab=bench]");
+        browser.Click("#close-bench");
+    }
 }

@@ -16,11 +16,14 @@ namespace BepInEx.Configuration
     {
         private readonly List<ConfigEntryBase> _entries = new();
         private readonly BepInPlugin? _owner;
+        // What the file holds, bound or not yet: saving keeps the values of entries bound later.
+        private Dictionary<(string, string), string> _values;
 
         public ConfigFile(string configPath, BepInPlugin? owner = null)
         {
             ConfigFilePath = configPath;
             _owner = owner;
+            _values = ReadValues();
         }
 
         public string ConfigFilePath { get; }
@@ -34,7 +37,7 @@ namespace BepInEx.Configuration
                 return bound;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? ConfigDescription.Empty);
             _entries.Add(entry);
-            if (ReadValues().TryGetValue((section, key), out var text)) entry.SetSerializedValue(text);
+            if (_values.TryGetValue((section, key), out var text)) entry.SetSerializedValue(text);
             Save();
             return entry;
         }
@@ -42,9 +45,9 @@ namespace BepInEx.Configuration
         /// <summary>Reads the file again; every entry whose value changed raises its SettingChanged.</summary>
         public void Reload()
         {
-            var values = ReadValues();
+            _values = ReadValues();
             foreach (var entry in _entries)
-                if (values.TryGetValue((entry.Section, entry.Key), out var text)) entry.SetSerializedValue(text);
+                if (_values.TryGetValue((entry.Section, entry.Key), out var text)) entry.SetSerializedValue(text);
         }
 
         public void Save()
@@ -64,8 +67,12 @@ namespace BepInEx.Configuration
                     if (entry.Description.AcceptableValues is { } range)
                         text.Append(range.ToDescriptionString()).Append('\n');
                     text.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
+                    _values[(entry.Section, entry.Key)] = entry.GetSerializedValue();
                 }
             }
+            foreach (var ((section, key), value) in _values)
+                if (!_entries.Any(entry => entry.Section == section && entry.Key == key))
+                    text.Append('[').Append(section).Append("]\n").Append(key).Append(" = ").Append(value).Append("\n\n");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath)!);
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
