@@ -14,15 +14,14 @@ public sealed class GameProcess : IDisposable
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
-    public GameProcess(string? config = null, string? world = null)
+    /// <summary>Config and targets, when given, are the files the game folder starts with.</summary>
+    public GameProcess(string? config = null, string? world = null, string? targets = null)
     {
         Dir = Directory.CreateTempSubdirectory("craftinghub-").FullName;
         Port = FreePort();
-        if (config is not null)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
-            File.WriteAllText(ConfigPath, config);
-        }
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+        if (config is not null) File.WriteAllText(ConfigPath, config);
+        if (targets is not null) File.WriteAllText(TargetsPath, targets);
         var arguments = $"Game.dll --dir \"{Dir}\" --port {Port}";
         if (world is not null)
         {
