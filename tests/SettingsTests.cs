@@ -36,6 +36,23 @@ public class SettingsTests
         game.WaitFor(() => game.Output.Contains("UI size of CraftingHub: follows the toolkit's UiScale"), "the size cleared");
     }
 
+    /// <summary>The game's language: the page's words, marks and status lines follow it.</summary>
+    [Fact]
+    public void TheTabFollowsTheGamesLanguage()
+    {
+        using var game = new GameProcess();
+        using var browser = Browser.AtWorkbench(game);
+
+        browser.Click("[data-lang=zh]");
+        browser.WaitFor("#ch-tab", text => text == "队列");
+        browser.WaitFor("[data-ch-recipe=crate] .ch-mark", text => text == "先制作：木板 ×2、绳子 ×1");
+        browser.Click("[data-ch=add][data-key=rope]");
+        browser.WaitFor("#ch-status", text => text == "已加入队列：绳子 ×1");
+
+        browser.Click("[data-lang=en]");
+        browser.WaitFor("#ch-tab", text => text == "Queue");
+    }
+
     private static void Edit(GameProcess game, params (string From, string To)[] edits)
     {
         var text = File.ReadAllText(game.ConfigPath);
