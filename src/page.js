@@ -398,9 +398,7 @@
                 const pick = card(baseKey);
                 press(pick && pick.querySelector('button.recipe-pick'), 'recipe card ' + baseKey);
                 // Looked up again: the pick may have re-rendered the card.
-                const swatch = card(baseKey) && card(baseKey).querySelector('button.swatch[data-dye="' + shade + '"]');
-                if (shade) press(swatch, 'swatch ' + shade + ' on ' + baseKey);
-                else if (swatch) swatch.click();
+                if (shade) press(card(baseKey) && card(baseKey).querySelector('button.swatch[data-dye="' + shade + '"]'), 'swatch ' + shade + ' on ' + baseKey);
             } else if (what === 'craft') {
                 const input = document.querySelector('input#craft-count');
                 if (!input) return post('diag|no craft count input');
