@@ -21,6 +21,24 @@ public class RunTests
         browser.WaitFor("#home-stock", text => text.Contains("Crate ×1"));
     }
 
+    /// <summary>Job 5: a head order that is short, and Stop, end the run with their reason and keep the queue.</summary>
+    [Fact]
+    public void AShortOrderAndStopEndTheRunWithTheirReasonKeepingTheQueue()
+    {
+        using var game = new GameProcess();
+        using var browser = Browser.AtWorkbench(game);
+        browser.Click("[data-ch=add][data-key=beacon]");
+        browser.Click("[data-ch=start]");
+
+        browser.WaitFor("#ch-status", text => text == "can't make Beacon ×1: short of Log ×1");
+        Assert.Equal(["Beacon"], browser.Texts("[data-ch-order] .ch-name"));
+        browser.Click("[data-ch=clear]");
+        StartPlanks(browser);
+        browser.Click("[data-ch=stop]");
+        browser.WaitFor("#ch-status", text => text == "stopped");
+        Assert.Equal(["Plank"], browser.Texts("[data-ch-order] .ch-name"));
+    }
+
     /// <summary>Job 6.</summary>
     [Fact]
     public void CraftWithIntermediatesPutsTheRecipeFirstAndMakesItWithItsParts()

@@ -94,11 +94,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T item) => _items.Add(item);
     }
@@ -118,8 +114,6 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Object where TKey : notnull
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
-
-        public int Count => _items.Count;
 
         public TValue this[TKey key]
         {

@@ -67,7 +67,7 @@ namespace GameCore
                 {
                     case "item":
                         var id = int.Parse(f[1], CultureInfo.InvariantCulture);
-                        Config.Items[id] = new Config_Item { ID = id, ItemName = "item_" + id, ItemName_Local = f[2] };
+                        Config.Items[id] = new Config_Item { ItemName = "item_" + id, ItemName_Local = f[2] };
                         Local("item_" + id, f[2], f[3]);
                         break;
                     case "recipe":
@@ -92,7 +92,7 @@ namespace GameCore
                         break;
                     case "storage" or "basket" or "excluded":
                         var owner = long.Parse(f[1], CultureInfo.InvariantCulture);
-                        Home(owner, f[2], false, f[0] == "basket" ? NeighborRules.BasketConfigId : 0);
+                        Home(owner, false, f[0] == "basket" ? NeighborRules.BasketConfigId : 0);
                         if (f[0] == "excluded") ItemManager.Excluded.Add(owner);
                         Fill(owner, f[2], f[3]);
                         break;
@@ -101,7 +101,7 @@ namespace GameCore
                         bench.Linked.AddRange(Words(f[3]).Select(word => long.Parse(word, CultureInfo.InvariantCulture)));
                         bench.Recipes.AddRange(Words(f[4]));
                         Benches.Add(bench);
-                        Home(bench.Id, bench.Name, true, 0);
+                        Home(bench.Id, true, 0);
                         OwnerNames[bench.Id] = bench.Name;
                         break;
                     case "locked":
@@ -131,9 +131,8 @@ namespace GameCore
             return row;
         }
 
-        private static void Home(long id, string name, bool isWorkbench, int configId)
-            => BattleLogicWorld.Instance._AgentManager.Home.Add(
-                new Furniture { InstanceId = id, Name = name, IsWorkbench = isWorkbench, AgentConfigId = configId });
+        private static void Home(long id, bool isWorkbench, int configId)
+            => BattleLogicWorld.Instance._AgentManager.Home.Add(new Furniture { InstanceId = id, IsWorkbench = isWorkbench, AgentConfigId = configId });
 
         /// <summary>Contents are written "itemId*count", separated by spaces: each unit a stack of its own.</summary>
         private static void Fill(long owner, string name, string contents)

@@ -43,7 +43,6 @@ namespace GameCore.HotUpdate
 
     public sealed class Config_Item
     {
-        public int ID;
         public string ItemName = "";
         public string ItemName_Local = "";
     }
@@ -128,7 +127,6 @@ namespace GameCore.HotUpdate.Battle.Logic
     {
         public long InstanceId;
         public int AgentConfigId;
-        public string Name = "";
         public bool IsWorkbench;
     }
 
