@@ -1,25 +1,13 @@
 using CraftingHub.Adapters;
 using CraftingHub.Core;
 using Xunit;
+using static CraftingHub.Tests.Rules.Recipes;
 
 namespace CraftingHub.Tests.Rules;
 
 // Jobs 10 and 11: keep targets saved per save, the slot that follows the save, and top-ups.
 public class KeepRules
 {
-    private const int Log = 1, Plank = 2, Fibre = 3, Rope = 4, Crate = 5;
-
-    private static Recipe R(string key, string name, int product, int yield, params (int Id, int N)[] materials) =>
-        new(key, name, product, yield, materials.ToDictionary(m => m.Id, m => m.N), false);
-
-    private static readonly RecipeBook Book = new(new[]
-    {
-        R("plank", "Plank", Plank, 2, (Log, 1)),
-        R("rope", "Rope", Rope, 1, (Fibre, 3)),
-        R("crate", "Crate", Crate, 1, (Plank, 4), (Rope, 1)),
-        R("chest", "Chest", 8, 1, (Plank, 4)) with { IsLocked = true },
-    });
-
     private static KeepTargets Targets(params KeepTarget[] targets) => new(targets);
 
     private static KeepTarget Keep(int item, string key, string name, int count) => new(item, key, name, count);

@@ -1,27 +1,12 @@
 using CraftingHub.Core;
 using Xunit;
+using static CraftingHub.Tests.Rules.Recipes;
 
 namespace CraftingHub.Tests.Rules;
 
 // Jobs 4, 8 and 9: splitting an Add, editing the queue, chain marks and the queue outlook.
 public class QueueRules
 {
-    private const int Log = 1, Plank = 2, Fibre = 3, Rope = 4, Crate = 5, Box = 6, Cart = 7;
-
-    private static Recipe R(string key, string name, int product, int yield, params (int Id, int N)[] materials) =>
-        new(key, name, product, yield, materials.ToDictionary(m => m.Id, m => m.N), false);
-
-    // Plank and rope come from raw logs and fibre; a crate is one layer up, a box two.
-    private static readonly RecipeBook Book = new(new[]
-    {
-        R("plank", "Plank", Plank, 2, (Log, 1)),
-        R("rope", "Rope", Rope, 1, (Fibre, 3)),
-        R("crate", "Crate", Crate, 1, (Plank, 4), (Rope, 1)),
-        R("box", "Box", Box, 1, (Crate, 1)),
-        R("cart", "Cart", Cart, 1, (Plank, 2), (Rope, 1), (Crate, 1)),
-        R("chest", "Chest", 8, 1, (Plank, 4)) with { IsLocked = true },
-    });
-
     private static Dictionary<int, int> Stock(int logs, int fibre) => new() { [Log] = logs, [Fibre] = fibre };
 
     private static string Name(int id) => id switch { Log => "Log", Fibre => "Fibre", _ => $"Item {id}" };
