@@ -68,11 +68,9 @@ public sealed class Browser : IDisposable
 
     public void WaitForAbsent(string css, int seconds = 20) => Until(() => !Has(css), "wait for no " + css, seconds);
 
-    public void Shot(string path) => ((ITakesScreenshot)_driver).GetScreenshot().SaveAsFile(path);
-
     public void Reload() => _driver.Navigate().Refresh();
 
-    public object Script(string script) => ((IJavaScriptExecutor)_driver).ExecuteScript(script);
+    public object Script(string script) => ((IJavaScriptExecutor)_driver).ExecuteScript(script)!;
 
     public void Dispose()
     {
