@@ -28,7 +28,7 @@ namespace GameCore
 
     public static class Game
     {
-        public const float SecondsPerCraft = 0.5f;
+        public const float SecondsPerCraft = 1f;
 
         public static readonly State_Web_ToolTable Table = new();
         public static readonly State_Data_Item ItemView = new();
