@@ -11,8 +11,7 @@ public class DyeTests
     {
         using var game = new GameProcess();
         using var browser = Browser.AtWorkbench(game);
-        Assert.Equal("Red: takes 1 dye per craft, you have 1",
-            browser.Script("return document.querySelector('[data-ch=shade][data-dye=\"9\"]').title"));
+        Assert.Equal("Red: takes 1 dye per craft, you have 1", browser.Title("[data-ch=shade][data-dye='9']"));
 
         browser.Click("[data-ch=shade][data-dye='9']");
         browser.Click("[data-ch=add][data-key='3,3,9']");
@@ -21,7 +20,6 @@ public class DyeTests
 
         game.WaitForLog("queue finished", 60);
         browser.WaitFor("#home-stock", text => text.Contains("Red cloth ×1"));
-        Assert.Equal("Red: takes 1 dye per craft, you have 0",
-            browser.Script("return document.querySelector('[data-ch=shade][data-dye=\"9\"]').title"));
+        Assert.Equal("Red: takes 1 dye per craft, you have 0", browser.Title("[data-ch=shade][data-dye='9']"));
     }
 }

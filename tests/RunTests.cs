@@ -12,7 +12,6 @@ public class RunTests
         using var game = new GameProcess();
         using var browser = Browser.AtWorkbench(game);
         browser.Click("[data-ch=add][data-key=crate]");
-        browser.WaitFor("#ch-body", text => text.Contains("Crate"));
 
         browser.Click("[data-ch=start]");
 

@@ -31,7 +31,7 @@ public sealed class Browser : IDisposable
         return browser;
     }
 
-    /// <summary>Waits until the element is there and shown, then clicks it.</summary>
+    /// <summary>Waits until the element is there, shown and enabled, then clicks it.</summary>
     public void Click(string css) => Until(() => { Find(css).Click(); return true; }, "click " + css);
 
     public void Type(string css, string text) => Until(() =>
@@ -60,6 +60,14 @@ public sealed class Browser : IDisposable
     public void Drag(string from, string to)
         => Until(() => { new OpenQA.Selenium.Interactions.Actions(_driver).ClickAndHold(Find(from)).MoveToElement(Find(to)).Release().Perform(); return true; }, "drag " + from);
 
+    /// <summary>The tooltip of the element, once it is there.</summary>
+    public string Title(string css)
+    {
+        var title = "";
+        Until(() => { title = Find(css).GetDomAttribute("title") ?? ""; return true; }, "read the title of " + css);
+        return title;
+    }
+
     public bool Has(string css) => _driver.FindElements(By.CssSelector(css)).Count > 0;
 
     /// <summary>Waits until the first element matching css shows a text that passes.</summary>
@@ -81,7 +89,7 @@ public sealed class Browser : IDisposable
     private IWebElement Find(string css)
     {
         var element = _driver.FindElement(By.CssSelector(css));
-        if (!element.Displayed) throw new ElementNotInteractableException(css + " is not shown");
+        if (!element.Displayed || !element.Enabled) throw new ElementNotInteractableException(css + " is not shown or not enabled");
         return element;
     }
 
@@ -98,6 +106,7 @@ public sealed class Browser : IDisposable
             catch (WebDriverException ex) { last = ex; }
             Thread.Sleep(100);
         }
-        throw new TimeoutException($"could not {what}: {last?.Message}\n{_driver.PageSource}");
+        throw new TimeoutException($"could not {what}: {last?.Message}\nstatus: {string.Join(" / ", Texts("#ch-status"))}"
+            + $"\norders: {string.Join(", ", Texts("[data-ch-order]"))}\nhome: {string.Join(", ", Texts("#home-stock"))}");
     }
 }
