@@ -4,7 +4,7 @@
  * the game's #tabs and its own body next to #tab-bench, lists the bench's recipes as the game's own
  * recipe cards show them, joined with the hub's view (setData), and sends every command
  * PageCommand.Parse reads as slmod|craftinghub|<command>. act() works the game's own controls as a
- * player's click would. Running the script again replaces the earlier install, tab and state alike.
+ * player's click would. Running the script again replaces the earlier install and takes over its state.
  *
  * Stable attributes for tests:
  *   #ch-tab (the tab button), #ch-body (its body)
@@ -22,9 +22,10 @@
         totals: [], yields: {}, keep: { on: false, targets: [], byKey: {} }, stamina: null, dyes: {},
     };
 
-    if (window.__craftinghub) window.__craftinghub.remove();
-
-    const state = { view: NO_VIEW, shown: false, filter: 'all', search: '', amount: {}, shade: {}, allMaterials: false };
+    // A second install (the hub sends the script again for each "noscript" the page posted before
+    // the first one arrived) takes over the tab's state, so the player's tab, filter and amounts stay.
+    const earlier = window.__craftinghub && window.__craftinghub.remove();
+    const state = earlier || { view: NO_VIEW, shown: false, filter: 'all', search: '', amount: {}, shade: {}, allMaterials: false };
 
     // ---- words and elements -------------------------------------------------
 
@@ -412,7 +413,7 @@
             }
         },
 
-        // Takes this install out of the page, for the next install to replace it.
+        // Takes this install out of the page, for the next install to replace it; gives its state.
         remove() {
             watcher.disconnect();
             document.removeEventListener('click', switchTab, true);
@@ -421,6 +422,7 @@
             style.remove();
             const bench = document.getElementById('tab-bench');
             if (bench) bench.hidden = false;
+            return state;
         },
     };
 

@@ -30,4 +30,19 @@ public class PageTests
 
         Assert.InRange((DateTime.UtcNow - reloaded).TotalSeconds, 0, 3);
     }
+
+    /// <summary>Every "noscript" the page posts before the script arrives makes the hub send it again.</summary>
+    [Fact]
+    public void ASecondInstallReplacesTheTabAndKeepsItShown()
+    {
+        using var game = new GameProcess();
+        using var browser = Browser.AtWorkbench(game);
+        game.WaitForLog("page script running");
+
+        browser.Script("window.vuplex.postMessage('slmod|craftinghub|noscript')");
+
+        game.WaitFor(() => game.Log.Split("page script running").Length == 3, "the second install");
+        Assert.Equal(1L, browser.Script("return document.querySelectorAll('#ch-tab').length"));
+        browser.Click("[data-ch=add][data-key=rope]");
+    }
 }
