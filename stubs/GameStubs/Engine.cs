@@ -9,11 +9,12 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+    /// <summary>Made through the pointer constructor the interop layer gives injected types.</summary>
     public class MonoBehaviour
     {
-        public MonoBehaviour(IntPtr pointer) => Pointer = pointer;
-
-        public IntPtr Pointer { get; }
+        public MonoBehaviour(IntPtr pointer)
+        {
+        }
     }
 
     public static class Time

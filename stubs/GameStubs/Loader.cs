@@ -73,14 +73,9 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public PluginInfo(BepInPlugin metadata, BasePlugin instance)
-        {
-            Metadata = metadata;
-            Instance = instance;
-        }
+        public PluginInfo(BepInPlugin metadata) => Metadata = metadata;
 
         public BepInPlugin Metadata { get; }
-        public BasePlugin Instance { get; }
     }
 }
 
@@ -150,7 +145,7 @@ namespace BepInEx.Unity.IL2CPP
 
             Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
             var instance = (BasePlugin)Activator.CreateInstance(type)!;
-            Plugins[guid] = new PluginInfo(metadata, instance);
+            Plugins[guid] = new PluginInfo(metadata);
             instance.Load();
             return true;
         }
