@@ -47,13 +47,8 @@ public class KeepTests
     {
         using var game = new GameProcess(targets: OtherSave + "\n");
         using var browser = Browser.AtWorkbench(game);
-        browser.Click("[data-ch=add][data-key=plank]");
-        browser.Type("[data-ch-order] [data-ch=amount]", "4\t");
-        browser.WaitFor("[data-ch-order]", text => text.Contains("crafts"));
-        browser.Click("[data-ch=start]");
-        browser.WaitFor("#ch-status", text => text.StartsWith("Crafting Plank"));
-        browser.Click(".tab[data-tab=bench]");
-        browser.Click("#close-bench");
+        browser.StartPlanks();
+        browser.CloseWorkbench();
         game.WaitForLog("queue paused");
 
         browser.Click("[data-load-save='River Camp']");
@@ -64,8 +59,7 @@ public class KeepTests
         game.WaitForLog("another save was loaded; the queue was emptied");
         browser.WaitFor("#ch-keep tr[data-item='4']", text => text.StartsWith("Rope"));
         Assert.False(browser.Has("[data-ch-order]"));
-        browser.Click(".tab[data-tab=bench]");
-        browser.Click("#close-bench");
+        browser.CloseWorkbench();
         browser.Click("[data-load-save='Hollow Farm']");
         browser.Click("[data-open-bench='3001']");
         browser.Click("#ch-tab");

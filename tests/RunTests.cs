@@ -32,7 +32,7 @@ public class RunTests
         browser.WaitFor("#ch-status", text => text == "can't make Beacon ×1: short of Log ×1");
         Assert.Equal(["Beacon"], browser.Texts("[data-ch-order] .ch-name"));
         browser.Click("[data-ch=clear]");
-        StartPlanks(browser);
+        browser.StartPlanks();
         browser.Click("[data-ch=stop]");
         browser.WaitFor("#ch-status", text => text == "stopped");
         Assert.Equal(["Plank"], browser.Texts("[data-ch-order] .ch-name"));
@@ -60,9 +60,9 @@ public class RunTests
     {
         using var game = new GameProcess();
         using var browser = Browser.AtWorkbench(game);
-        StartPlanks(browser);
+        browser.StartPlanks();
 
-        CloseWorkbench(browser);
+        browser.CloseWorkbench();
 
         game.WaitForLog("queue paused: the workbench closed; the queue carries on when you open any workbench");
         game.WaitFor(() => game.Output.Contains("toast (Info) Crafting Hub: the workbench closed"), "the pause's toast");
@@ -77,8 +77,8 @@ public class RunTests
     {
         using var game = new GameProcess("[Queue]\nOtherBenches = false\n");
         using var browser = Browser.AtWorkbench(game);
-        StartPlanks(browser);
-        CloseWorkbench(browser);
+        browser.StartPlanks();
+        browser.CloseWorkbench();
         game.WaitForLog("queue paused: the workbench closed; the queue carries on when you open it again");
 
         browser.Click("[data-open-bench='3002']");
@@ -86,7 +86,7 @@ public class RunTests
         browser.WaitFor("#ch-status", text => text.StartsWith("the queue carries on at the workbench it was running on"));
         browser.Click("[data-ch=chain][data-key=crate]");
         browser.WaitFor("#ch-status", text => text.StartsWith("the queue is paused and carries on at the workbench it was running on"));
-        CloseWorkbench(browser);
+        browser.CloseWorkbench();
         browser.Click("[data-open-bench='3001']");
 
         game.WaitForLog("queue finished", 60);
@@ -98,9 +98,9 @@ public class RunTests
     {
         using var game = new GameProcess("[Queue]\nResumeOnReopen = false\n");
         using var browser = Browser.AtWorkbench(game);
-        StartPlanks(browser);
+        browser.StartPlanks();
 
-        CloseWorkbench(browser);
+        browser.CloseWorkbench();
 
         game.WaitForLog("queue stopped: the workbench closed; the queue is kept, press Craft queue to carry on");
         game.WaitFor(() => game.Output.Contains("toast (Warning) Crafting Hub: the workbench closed"), "the stop's toast");
@@ -126,21 +126,5 @@ public class RunTests
         browser.Click("#rest");
         browser.Click("[data-ch=start]");
         game.WaitForLog("queue finished", 60);
-    }
-
-    /// <summary>A run of four plank crafts, long enough to close the workbench while it goes on.</summary>
-    private static void StartPlanks(Browser browser)
-    {
-        browser.Click("[data-ch=add][data-key=plank]");
-        browser.Type("[data-ch-order] [data-ch=amount]", "4\t");
-        browser.WaitFor("[data-ch-order]", text => text.Contains("crafts"));
-        browser.Click("[data-ch=start]");
-        browser.WaitFor("#ch-status", text => text.StartsWith("Crafting Plank"));
-    }
-
-    private static void CloseWorkbench(Browser browser)
-    {
-        browser.Click(".tab[data-tab=bench]");
-        browser.Click("#close-bench");
     }
 }

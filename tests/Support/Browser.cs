@@ -34,6 +34,22 @@ public sealed class Browser : IDisposable
     /// <summary>Waits until the element is there, shown and enabled, then clicks it.</summary>
     public void Click(string css) => Until(() => { Find(css).Click(); return true; }, "click " + css);
 
+    /// <summary>A run of four plank crafts, long enough to close the workbench while it goes on.</summary>
+    public void StartPlanks()
+    {
+        Click("[data-ch=add][data-key=plank]");
+        Type("[data-ch-order] [data-ch=amount]", "4\t");
+        WaitFor("[data-ch-order]", text => text.Contains("crafts"));
+        Click("[data-ch=start]");
+        WaitFor("#ch-status", text => text.StartsWith("Crafting Plank"));
+    }
+
+    public void CloseWorkbench()
+    {
+        Click(".tab[data-tab=bench]");
+        Click("#close-bench");
+    }
+
     public void Type(string css, string text) => Until(() =>
     {
         var input = Find(css);
