@@ -4,7 +4,7 @@ using System.Linq;
 namespace CraftingHub.Core
 {
     // Each material type's stacks as reported, nothing merged across stacks. A requirement
-    // is filled by whole stacks only, largest first.
+    // is filled by whole stacks, largest first; the last may hold more than is still needed.
     public sealed class MaterialPool
     {
         private readonly Dictionary<int, int[]> _stacks;
@@ -56,10 +56,7 @@ namespace CraftingHub.Core
                     break;
                 }
 
-                if (stack <= remaining)
-                {
-                    remaining -= stack;
-                }
+                remaining -= stack;
             }
 
             return remaining <= 0;

@@ -39,8 +39,8 @@ namespace GameCore.HotUpdate.ReduxUI
             => SelectItemsForRecipe(items, needed, Game.Sources(state)) != null;
 
         /// <summary>
-        /// The stacks that make up each material exactly: whole stacks only, never split, largest
-        /// first, owners in the order given; null when any material cannot be made up.
+        /// The stacks that make up each material: whole stacks, largest first, the last may hold
+        /// more than is still needed; owners in the order given; null when any material falls short.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static List<Data_Item>? SelectItemsForRecipe(State_Data_Item items, Dictionary<int, int> needed, long[] owners)
@@ -60,7 +60,6 @@ namespace GameCore.HotUpdate.ReduxUI
                 foreach (var stack in System.Linq.Enumerable.OrderByDescending(stacks, Units))
                 {
                     if (remaining <= 0) break;
-                    if (Units(stack) > remaining) continue;
                     picked.Add(stack);
                     remaining -= Units(stack);
                 }

@@ -31,9 +31,9 @@ public class StorageRules
     [InlineData(8, true)]
     [InlineData(3, true)]
     [InlineData(5, true)]
-    [InlineData(4, false)] // the 5 is too big for 4, the 3 leaves 1: the game's whole-stack rule
+    [InlineData(4, true)] // the 5 alone fills a need of 4
     [InlineData(9, false)]
-    public void WholeStacksLargestFirstSkippingAStackLargerThanWhatIsStillNeeded(int needed, bool covers)
+    public void WholeStacksLargestFirstTheLastMayHoldMoreThanIsStillNeeded(int needed, bool covers)
     {
         var pool = MaterialPool.From(new[] { (1, 3), (1, 5) });
 
