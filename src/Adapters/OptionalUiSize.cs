@@ -47,6 +47,6 @@ namespace CraftingHub.Adapters
 
         // Separate method so the Toolkit assembly isn't bound (and can be missing) until it is known to be present.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SetWithToolkit(int percent) => ModUiSize.Set(Mod, percent);
+        private static void SetWithToolkit(int percent) => ModUiSize.Set(Mod, percent is > 0 and < 75 ? 75 : percent); // 1 to 74 is below the smallest size
     }
 }
