@@ -779,8 +779,8 @@ namespace CraftingHub.Core
             _needsReopen = false;
 
             // Different bench, resuming elsewhere not allowed, and a bench remembered: stay paused
-            // and say so once.
-            if (!_resumesAtOtherBenches && _benchId != 0 && bench.BenchId != _benchId) return WaitElsewhere();
+            // and say so once. A blank read (id 0) is not taken for a different bench.
+            if (!_resumesAtOtherBenches && _benchId != 0 && bench.BenchId != 0 && bench.BenchId != _benchId) return WaitElsewhere();
 
             // First open tick: start the settle wait without saying anything yet.
             if (_stage == Stage.Paused)
