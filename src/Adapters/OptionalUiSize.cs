@@ -36,7 +36,7 @@ namespace CraftingHub.Adapters
             // example, starting at 0 sends nothing, but 120 and then 0 sends both values.
             if (_isUnavailable || !OptionalLive.IsToolkitInstalled || percent <= 0 && !_hasSent) return;
 
-            try { SetWithToolkit(percent); _hasSent = true; }
+            try { SetWithToolkit(percent is > 0 and < 75 ? 75 : percent); _hasSent = true; } // 1 to 74 is below the smallest size
             catch (Exception ex) when (ex is TypeLoadException or MissingMethodException or FileNotFoundException or FileLoadException or InvalidOperationException)
             {
                 // A Toolkit without UI sizes: warned about once, and the setting does nothing from then on.
@@ -47,6 +47,6 @@ namespace CraftingHub.Adapters
 
         // Separate method so the Toolkit assembly isn't bound (and can be missing) until it is known to be present.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SetWithToolkit(int percent) => ModUiSize.Set(Mod, percent is > 0 and < 75 ? 75 : percent); // 1 to 74 is below the smallest size
+        private static void SetWithToolkit(int percent) => ModUiSize.Set(Mod, percent);
     }
 }
