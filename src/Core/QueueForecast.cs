@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace CraftingHub.Core;
 
-// The queue's whole future, known before anything is pressed (#15).
+// The queue's whole future, known before anything is pressed.
 //
 // The queue runs in order, so the books are kept in order too: each order is told where the stock
 // stands when its turn comes, after every order ahead of it has taken its share.
@@ -36,7 +36,7 @@ public static class QueueForecast
         return new QueueOutlook(outlook, walk.Totals(), headsUp);
     }
 
-    // Splits `order` into the parts it has to make on the way plus the order itself (#11).
+    // Splits `order` into the parts it has to make on the way plus the order itself.
     //
     // The orders ahead of it keep their claims, walked in `queue` order the way `Plan`'s outlook
     // walks. An unknown or locked recipe, or one the stock left by the queue cannot cover, is
@@ -154,7 +154,7 @@ public static class QueueForecast
 
         // What the queue's orders need between them and what the books answered with, for every item a
         // pull touched, short pulls first, then one alphabetical list. `Need` is what was taken from
-        // stock plus what fell short (#21).
+        // stock plus what fell short.
         public IReadOnlyList<MaterialTotal> Totals() =>
             _stock.Keys.Union(_missing.Keys)
                 .Select(Total)
@@ -198,7 +198,7 @@ public static class QueueForecast
             Texts.Join(_isChinese, missing.OrderBy(pair => pair.Key).Select(pair => $"{_itemName(pair.Key)} x{pair.Value}"));
 
         // The runs an order's own walk makes before its last step, with the same recipe's runs added
-        // together, so two rows never each read as a separate batch of one recipe (#11).
+        // together, so two rows never each read as a separate batch of one recipe.
         public static List<MadeOnTheWay> Merged(IEnumerable<CraftStep> steps)
         {
             var made = new List<MadeOnTheWay>();

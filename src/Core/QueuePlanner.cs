@@ -11,8 +11,8 @@ namespace CraftingHub.Core;
 // What the Craft button should do next with this bench, and nothing else.
 public static class QueuePlanner
 {
-    // `stock` is items currently reachable (bench + hand + storage + backpack), as the OCR read them.
-    // `maxDepth` is how many sub-crafts the first map may chain; see CraftPlanner.DefaultMaxDepth.
+    // `stock` is items currently reachable (bench + hand + storage + backpack).
+    // `maxDepth` is how many layers of sub-crafts the plan may chain; see CraftPlanner.Plan.
     // `itemName` names the items in the notes this reads.
     public static NextStep Next(
         QueueEntry? head, RecipeBook book, IReadOnlyDictionary<int, int> stock,
