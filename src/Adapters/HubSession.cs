@@ -174,11 +174,11 @@ internal sealed class HubSession
         // moves, not every frame.
         if (open && _bench.Refreshes != _seenRefreshes)
         {
-            var sw = Stopwatch.GetTimestamp();
+            var startedAt = Stopwatch.GetTimestamp();
             var read = ReadBench();              // ONE bench read per screen refresh
             _recipeKeys = read is null ? NoRecipeKeys : KeysOf(read.Book);   // the Mod tab's recipe list; refreshed on the same rule as the tint
             _dyes = read?.Dyes ?? Array.Empty<DyeOption>();                  // the dye order for the page's rows; the same refresh
-            RefreshMarks(read, sw);              // logs when the mark count changes or the work was slow
+            RefreshMarks(read, startedAt);              // logs when the mark count changes or the work was slow
             RefreshKeeps(read);
         }
 

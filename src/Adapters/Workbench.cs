@@ -288,9 +288,9 @@ internal sealed class Workbench
 				if (materialList is null || materialList.Count == 0 || dyeId <= 0)
 					continue;
 
-				List<int> materialsList = new(materialList.Count);
+				List<int> materialIds = new(materialList.Count);
 				for (int i = 0; i < materialList.Count; i++)
-					materialsList.Add(materialList[i]);
+					materialIds.Add(materialList[i]);
 				// The yield is how many product ids equal the first one: products [7,7,8] give
 				// output 7 with a yield of 2.
 				int first = productIds[0];
@@ -298,14 +298,14 @@ internal sealed class Workbench
 				for (int i = 0; i < productIds.Count; i++)
 					firstRun += productIds[i] == first ? 1 : 0;
 
-				Dictionary<int, int> materials = materialsList
+				Dictionary<int, int> materials = materialIds
 					.GroupBy(id => id)
 					.ToDictionary(group => group.Key, group => group.Count());
 
 				// The key is derived from the material list by RecipeBook.KeyOf, while
 				// BaseKey keeps the plain recipe's key.
 				Recipe recipeRow = new(
-					Key: RecipeBook.KeyOf(materialsList),
+					Key: RecipeBook.KeyOf(materialIds),
 					Name: ItemName(first),
 					ProductId: first,
 					Yield: firstRun,

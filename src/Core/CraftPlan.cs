@@ -141,9 +141,9 @@ public static class CraftPlanner
             // Only stock above the item's floor may be spent. For example, owned 3, floor 1 and
             // amount 5 give spare 2 and short 3, and owned drops to 1.
             var spare = Math.Min(Spare(itemId), amount);
-            var short_ = amount - spare;
+            var shortfall = amount - spare;
             _changed[itemId] = Owned(itemId) - spare;
-            if (short_ == 0)
+            if (shortfall == 0)
             {
                 return;
             }
@@ -153,18 +153,18 @@ public static class CraftPlanner
             // across all materials. The walk still continues with the other materials.
             if (producer == null || depth >= _maxDepth)
             {
-                Missing[itemId] = Missing.GetValueOrDefault(itemId) + short_;
+                Missing[itemId] = Missing.GetValueOrDefault(itemId) + shortfall;
                 return;
             }
             // If owned is already below the floor, that gap is added to the crafting. For example,
             // owned 0, floor 2, short 3 and yield 1 give 5 crafts, leaving 2 after the shortfall
             // is taken out.
-            var toMake = short_ + PastFloor(itemId);
+            var toMake = shortfall + PastFloor(itemId);
             // This is ceiling division: short 3 with yield 2 gives 2 crafts, making 4.
             Craft(producer, (toMake + producer.Yield - 1) / producer.Yield, depth + 1);
             // Craft added the product to what is owned, so the shortfall is taken out only now,
             // once it has been made.
-            _changed[itemId] = Owned(itemId) - short_;
+            _changed[itemId] = Owned(itemId) - shortfall;
         }
 
         private int Spare(int itemId) => Math.Max(0, Owned(itemId) - FloorOf(itemId));

@@ -51,7 +51,7 @@ public static class CraftWarmUp
 		{
 			new KeepTarget(Crate, "crate", "Crate", 1),
 		});
-		var byKey = new Dictionary<int, int> { [Crate] = 0 };
+		var held = new Dictionary<int, int> { [Crate] = 0 };
 		var queue = new CraftQueue();
 		Func<int, string> item = id => $"Item {id}";
 
@@ -59,11 +59,11 @@ public static class CraftWarmUp
 		// sees the orders added below.
 		var marks = ChainMarks.Find(recipes, have, new HashSet<string> { "plank", "rope" }, MaxDepth,
 			isChinese: false);
-		var plan = TopUpPlanner.Plan(targets.All, recipes, have, byKey, queue.Entries, MaxDepth, false);
+		var plan = TopUpPlanner.Plan(targets.All, recipes, have, held, queue.Entries, MaxDepth, false);
 		// The results of Describe and LogLine are not kept. They run only so their code is
 		// exercised.
 		TopUpPlanner.Describe(plan, false);
-		TopUpPlanner.LogLine(plan, targets.All, byKey);
+		TopUpPlanner.LogLine(plan, targets.All, held);
 
 		// The split pieces of a one-crate order are appended first, then a crate top-up. Add gives
 		// the top-up its own entry even next to a plain crate order, because IsTopUp differs.
@@ -105,7 +105,7 @@ public static class CraftWarmUp
 			Targets: targets,
 			TargetsVersion: targets.Version,
 			KeepByKey: targets.ByRecipe(recipes),
-			KeepHave: byKey,
+			KeepHave: held,
 			Outlook: forecast,
 			Yields: new Dictionary<string, int> { ["plank"] = 2 },
 			RecipeKeys: recipeNames,

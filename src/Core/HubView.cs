@@ -36,10 +36,10 @@ public static class HubView
         // A missing outlook becomes QueueOutlook.Empty, so the reads of Orders, HeadsUp and Totals
         // below need no null checks.
         var view = outlook ?? QueueOutlook.Empty;
-        // The thread's buffer is created once with CAP characters of room and cleared on every
+        // The thread's buffer is created once with Capacity characters of room and cleared on every
         // call; ToString returns a separate copy, so the next Build on this thread can reuse the
         // buffer.
-        var json = _json ?? (_json = new(CAP));
+        var json = _json ?? (_json = new(Capacity));
         var first = true;
         json.Clear().Append("{\"marks\":{");
         foreach (var key in SortedKeys(marks))
@@ -285,7 +285,7 @@ public static class HubView
     /// Starting capacity of the thread's buffer; the builder grows past it when a payload is
     /// larger.
     /// </summary>
-    private const int CAP = 4096;
+    private const int Capacity = 4096;
 
     /// <summary>Every string still travels as a JSON value -- the builder must
     /// not become a quoting bypass.</summary>

@@ -51,10 +51,10 @@ public abstract record PageCommand
         // fails TryCount. Keep allows floors from 0 to 9999.
         return fields switch
         {
-            ["add", { } key, { } raw] when TryKey(key, out var name) && TryCount(raw, out var crafts)
-                => new Add(name, crafts),
-            ["chain", { } key, { } raw] when TryKey(key, out var name) && TryCount(raw, out var crafts)
-                => new CraftNow(name, crafts),
+            ["add", { } escaped, { } raw] when TryKey(escaped, out var key) && TryCount(raw, out var crafts)
+                => new Add(key, crafts),
+            ["chain", { } escaped, { } raw] when TryKey(escaped, out var key) && TryCount(raw, out var crafts)
+                => new CraftNow(key, crafts),
             ["start"] => new Start(),
             ["stop"] => new Stop(),
             ["remove", { } raw] when TryId(raw, out var id)
@@ -64,10 +64,10 @@ public abstract record PageCommand
                 => new Move(id, to),
             ["amount", { } raw, { } crafts] when TryId(raw, out var id) && TryCount(crafts, out var count)
                 => new Amount(id, count),
-            ["keep", { } key, { } count] when TryKey(key, out var name) && TryInt(count, out var floor) && floor <= 9999
-                => new Keep(name, floor),
-            ["unkeep", { } raw] when TryCount(raw, out var item)
-                => new Unkeep(item),
+            ["keep", { } escaped, { } count] when TryKey(escaped, out var key) && TryInt(count, out var floor) && floor <= KeepTarget.MaxCount
+                => new Keep(key, floor),
+            ["unkeep", { } raw] when TryCount(raw, out var itemId)
+                => new Unkeep(itemId),
             ["ready"] => new Ready(),
             ["noscript"] => new NoScript(),
             _ => new Unknown(message),

@@ -659,11 +659,11 @@ namespace CraftingHub.Core
             int made = Counted(bench);
             // Non-target steps are never credited, so their _credited stays 0.
             if (!Current.IsTarget || made <= _credited) return RunnerCommand.None.Instance;
-            int new_ = made - _credited;
+            int newlyMade = made - _credited;
             _credited = made;
             // Example: 2 already credited and 5 counted now, so Made reports 3 and _credited
             // becomes 5.
-            return new RunnerCommand.Made(Current.OrderId, new_);
+            return new RunnerCommand.Made(Current.OrderId, newlyMade);
         }
 
         /// <summary>Crafts made so far, never more than were sent.</summary>
@@ -712,9 +712,9 @@ namespace CraftingHub.Core
         void CountResults(BenchView bench)
         {
             // Both a baseline and a current count are needed, or nothing is counted.
-            if (_resultsAtSend is not ResultCount base_ || bench.Results is not ResultCount now) return;
+            if (_resultsAtSend is not ResultCount atSend || bench.Results is not ResultCount now) return;
             // Example: 12 results at send and 15 now, so _made is at least 3.
-            _made = Math.Max(_made, now.All - base_.All);
+            _made = Math.Max(_made, now.All - atSend.All);
         }
 
         /// <summary>

@@ -61,13 +61,13 @@ public static class TopUpPlanner
             // The queue's net change to this item counts as already on the way. Example: count 10,
             // carried 4 and queued crafts add 3, so 3 are still missing; if the queue uses the
             // item instead, the gap grows.
-            var playing = target.Count - carried - (drawn.GetValueOrDefault(target.ItemId) - stock.GetValueOrDefault(target.ItemId));
-            if (playing <= 0)
+            var missing = target.Count - carried - (drawn.GetValueOrDefault(target.ItemId) - stock.GetValueOrDefault(target.ItemId));
+            if (missing <= 0)
                 continue;
 
             // Ceiling division: 3 missing with a yield of 2 gives 2 crafts. Maker has ruled out a
-            // zero yield and playing is at least 1, so wanted is at least 1.
-            var wanted = (playing + recipe.Yield - 1) / recipe.Yield;
+            // zero yield and missing is at least 1, so wanted is at least 1.
+            var wanted = (missing + recipe.Yield - 1) / recipe.Yield;
             var (crafts, after) = Reserve(book, drawn, floor, recipe, wanted, maxDepth);
             if (crafts == 0)
             {

@@ -11,7 +11,7 @@ namespace System.Runtime.CompilerServices
     {
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int ver) { Version = ver; }
+        public RefSafetyRulesAttribute(int version) { Version = version; }
     }
 }
 
