@@ -10,7 +10,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using CraftingHub.Adapters;
-using CraftingHub.Core;
 using HarmonyLib;
 
 namespace CraftingHub;
@@ -23,7 +22,7 @@ namespace CraftingHub;
 [BepInPlugin(Guid, "Crafting Hub", Version)]
 [BepInIncompatibility(BetterCraftingGuid)]
 [BepInDependency(StackingGuid, BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.dev.survivallog.exiledtoolkit", ">=0.11.0")]
+[BepInDependency(OptionalLive.ToolkitGuid, OptionalLive.ToolkitVersion)]
 public sealed class Plugin : BasePlugin
 {
     private const string Guid = "com.dev.survivallog.craftinghub";

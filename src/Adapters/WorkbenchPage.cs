@@ -43,7 +43,7 @@ internal sealed class WorkbenchPage
         _nextCheckAt = now + CheckSeconds;
         // When the script object exists, the || short-circuits and nothing is posted. The result
         // of Run is ignored, so a missing web view simply waits for the next check.
-        Run("window.__craftinghub||window.vuplex&&window.vuplex.postMessage('slmod|craftinghub|noscript')");
+        Run("window.__craftinghub||" + NoScriptReply);
     }
 
     public void Install()
