@@ -8,8 +8,6 @@ using System;
 
 using CraftingHub.Core;
 
-using GameCore.HotUpdate;
-
 using Il2CppInterop.Runtime.Attributes;
 
 using UnityEngine;

@@ -37,7 +37,7 @@ namespace CraftingHub.Adapters
 
         public static bool TryTake(out PageCommand command)
         {
-            if (Queue.TryDequeue(out PageCommand result)) { command = result; return true; }
+            if (Queue.TryDequeue(out command)) return true;
 
             // Callers get a non-null command even when nothing was taken.
             command = NoCommand;

@@ -6,7 +6,6 @@
  * report the bench's live flags. Apply must run before either hook can fire, and the recipe, shade
  * and item-name caches are dropped whenever the language or save slot changes.
  */
-using System.Collections.Concurrent;
 using CraftingHub.Core;
 using GameCore;
 using GameCore.HotUpdate;
@@ -495,7 +494,7 @@ internal sealed class Workbench
 		// The localized text is used only when it is non-empty and differs from the raw key;
 		// otherwise the local name, then the raw key, then "Item <id>" are tried. ColoredName
 		// depends on that "Item " prefix.
-		if (string.IsNullOrEmpty(localized) || !(localized != item?.ItemName))
+		if (string.IsNullOrEmpty(localized) || localized == item?.ItemName)
 		{
 			name = NonEmpty(item?.ItemName_Local)
 			       ?? NonEmpty(item?.ItemName)

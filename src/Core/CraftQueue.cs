@@ -48,10 +48,7 @@ public sealed class CraftQueue
 			// three entries, not one plank order of 5.
 			if (lastEntry.Key == key && lastEntry.IsTopUp == isTopUp)
 			{
-				var lastIndex = _entries.Count - 1;
-				var bottom = _entries[_entries.Count - 1];
-				bottom = bottom with { Crafts = _entries[_entries.Count - 1].Crafts + crafts };
-				_entries[lastIndex] = bottom;
+				_entries[_entries.Count - 1] = lastEntry with { Crafts = lastEntry.Crafts + crafts };
 				return;
 			}
 		}
@@ -70,9 +67,7 @@ public sealed class CraftQueue
 		int at = behindHead ? Math.Min(1, _entries.Count) : 0;
 		if (at < _entries.Count && _entries[at].Key == key && !_entries[at].IsTopUp)
 		{
-			var existing = _entries[at];
-			existing = existing with { Crafts = _entries[at].Crafts + crafts };
-			_entries[at] = existing;
+			_entries[at] = _entries[at] with { Crafts = _entries[at].Crafts + crafts };
 			return;
 		}
 		// Orders pushed to the front are never top-ups.

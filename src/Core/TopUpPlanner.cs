@@ -90,8 +90,7 @@ public static class TopUpPlanner
 
         var crafted = Texts.Join(isChinese, plan.Orders.Select(order => $"{order.Recipe.Name} ×{order.Crafts}"));
         var shorted = Texts.Join(isChinese, plan.Short);
-        var parts = (crafted.Length, shorted.Length);
-        return parts switch
+        return (crafted.Length, shorted.Length) switch
         {
             (0, 0) => "",
             (_, 0) => Texts.KeepQueued.Say(isChinese, crafted),
@@ -147,7 +146,7 @@ public static class TopUpPlanner
         int maxDepth)
     {
         var crafts = 0;
-        var steps = (IReadOnlyList<CraftStep>)System.Array.Empty<CraftStep>();
+        IReadOnlyList<CraftStep> steps = System.Array.Empty<CraftStep>();
         var lo = 1;
         var hi = wanted;
 
