@@ -6,4 +6,4 @@ using System;
 
 // Parameter object for the keep workflow's environment: the stock read-out,
 // the target store, and the active-save key.
-internal sealed record KeepPorts(HomeStock Stock, ITargetStore Store, Func<string> SaveKey);
+internal sealed record KeepPorts(HomeStock Stock, ITargetStore Store, Func<string?> SaveKey);

@@ -27,7 +27,7 @@ public static class QueuePlanner
         if (recipe.IsLocked) { return new NextStep.Blocked(Texts.NotUnlocked.Say(isChinese, entry.Name)); }
 
         // A top-up: the materials the Keep targets say must stay uncommitted.
-        var floor = entry.IsTopUp ? Core.KeptStock.Floor(kept) : null;
+        var floor = entry.IsTopUp ? KeptStock.Floor(kept) : null;
 
         // Only the first step of a ready plan is handed out. The flag is true when that step is
         // the whole plan, meaning it is the order's own final craft.
