@@ -53,7 +53,7 @@ public static class CraftWarmUp
 		});
 		var held = new Dictionary<int, int> { [Crate] = 0 };
 		var queue = new CraftQueue();
-		Func<int, string> item = id => $"Item {id}";
+		Func<int, string> itemName = id => $"Item {id}";
 
 		// Marks and the top-up plan are computed while the queue is still empty, so neither one
 		// sees the orders added below.
@@ -74,10 +74,10 @@ public static class CraftWarmUp
 		}
 		queue.Add("crate", "Crate", 1, isTopUp: true);
 		var forecast = QueueForecast.Plan(queue.Entries, recipes, have, targets.All,
-			MaxDepth, item, false);
+			MaxDepth, itemName, false);
 
 		var next = QueuePlanner.Next(queue.Head, recipes, have, targets.All,
-			MaxDepth, item, false);
+			MaxDepth, itemName, false);
 		// The runner is started before its first Tick, and that Tick receives the head order's
 		// plan through the callback.
 		var runner = new QueueRunner(true, false, null);
@@ -86,8 +86,8 @@ public static class CraftWarmUp
 			IsOpen: true, IsBusy: false, HasResult: false, MaxCrafts: 9, Contents: have,
 			BatchDone: 0), 0, () => next);
 
-		var recipeNames = new List<string>();
-		foreach (var recipe in recipes.All) recipeNames.Add(recipe.Key);
+		var recipeKeys = new List<string>();
+		foreach (var recipe in recipes.All) recipeKeys.Add(recipe.Key);
 
 		// Run only to exercise the page command parser; the parsed result is dropped.
 		PageCommand.Parse("slmod|craftinghub|add|crate|2");
@@ -108,7 +108,7 @@ public static class CraftWarmUp
 			KeepHave: held,
 			Outlook: forecast,
 			Yields: new Dictionary<string, int> { ["plank"] = 2 },
-			RecipeKeys: recipeNames,
+			RecipeKeys: recipeKeys,
 			Stamina: StaminaGist.Of(new StaminaRead(50, 5), true, false),
 			TakesUnits: false,
 			Dyes: Array.Empty<DyeOption>(),
