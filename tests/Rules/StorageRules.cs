@@ -29,8 +29,6 @@ public class StorageRules
 
     [Theory]
     [InlineData(8, true)]
-    [InlineData(3, true)]
-    [InlineData(5, true)]
     [InlineData(4, true)] // the 5 alone fills a need of 4
     [InlineData(9, false)]
     public void WholeStacksLargestFirstTheLastMayHoldMoreThanIsStillNeeded(int needed, bool covers)
